@@ -107,6 +107,268 @@ namespace Nolics.ORMapper.DataProviders {
             return true;
         }
 
+        /// <summary>
+        /// The upgrade of one class: its view or table, constraints and procedures.
+        /// </summary>
+        public void DefineClass(OdbClassManager.OdbClassInfo classInfo) {
+            if (classInfo.IsView) {
+                string oldDefinition = HasView(GetTableName(classInfo));
+                if (oldDefinition == null)
+                    EmitCreateView(classInfo, classInfo.ViewDefinition);
+                else if (!CompareBody(oldDefinition, classInfo.ViewDefinition, "SELECT"))
+                    EmitAlterView(classInfo, classInfo.ViewDefinition);
+            }
+            if (NeedTable(classInfo) == NeedItem.NeedOnce) {
+                DefineTable(classInfo);
+                DefineConstraints(classInfo);
+            }
+            SQLCrudOperations[] operations = new SQLCrudOperations[] { SQLCrudOperations.Insert, SQLCrudOperations.Update, SQLCrudOperations.Delete };
+            foreach (SQLCrudOperations operation in operations) {
+                DefineProcedure(new StmtContext(operation, classInfo, null), classInfo.TableName + "_" + operation.ToString());
+            }
+            foreach (OdbClassManager.OdbQueryInfo query in classInfo.Queries) {
+                DefineProcedure(new StmtContext(SQLCrudOperations.SelectQuery, classInfo, query), query.Name);
+            }
+        }
+
+        void DefineTable(OdbClassManager.OdbClassInfo classInfo) {
+            ObjectName tableName = GetTableName(classInfo);
+            if (!HasTable(tableName)) {
+                NewStatement();
+                EmitText("create table ");
+                EmitObjectName(tableName);
+                EmitText(" (");
+                string keys = "";
+                foreach (FieldValueAttribute field in classInfo.Fields) {
+                    EmitFieldDefinition(field);
+                    EmitText(", ");
+                    if (field.IsKey)
+                        keys += (keys.Length > 0 ? ", " : "") + MapName(field.EffectiveFieldName, NameTypes.FieldName);
+                }
+                EmitText("primary key (" + keys + "))");
+                EndStatement();
+                return;
+            }
+            foreach (FieldValueAttribute field in classInfo.Fields) {
+                SQLTypeMap map = provider.TypeMaps.FindMap(field, true);
+                SQLFieldInfo fieldInfo = HasField(classInfo, field);
+                if (fieldInfo != null && map.IsSuitableFor(field, fieldInfo))
+                    continue;
+                NewStatement();
+                EmitText("alter table ");
+                EmitObjectName(tableName);
+                EmitText(fieldInfo == null ? " add " : " modify ");
+                EmitFieldDefinition(field);
+                if (fieldInfo == null && map.DefaultValue != null)
+                    EmitText(" not null default " + map.DefaultValue);
+                EndStatement();
+            }
+        }
+
+        void EmitFieldDefinition(FieldValueAttribute field) {
+            EmitText(MapName(field.EffectiveFieldName, NameTypes.FieldName));
+            EmitSpace();
+            EmitText(provider.TypeMaps.FindMap(field, true).FieldDefinition(field));
+            if (field.IsKey)
+                EmitText(" not null");
+        }
+
+        /// <summary>
+        /// Drops the constraints, but the primary key, that the class does not want and adds its
+        /// missing foreign keys.
+        /// </summary>
+        void DefineConstraints(OdbClassManager.OdbClassInfo classInfo) {
+            List<LinkToAttribute> links = new List<LinkToAttribute>();
+            List<string> wanted = new List<string>();
+            foreach (FieldValueAttribute field in classInfo.Fields) {
+                LinkToAttribute link = field as LinkToAttribute;
+                if (link != null && NeedConstraint(link) == NeedItem.NeedOnce) {
+                    links.Add(link);
+                    wanted.Add("FK_" + classInfo.TableName + "_" + field.EffectiveFieldName);
+                }
+            }
+            List<string> present = new List<string>();
+            foreach (SQLConstraintInfo constraint in HasConstraints(GetTableName(classInfo))) {
+                if (present.Contains(constraint.ConstraintName))
+                    continue;
+                present.Add(constraint.ConstraintName);
+                if (constraint.ConstraintType != SQLConstraintInfo.ContraintTypes.PrimaryKey && !wanted.Contains(constraint.ConstraintName))
+                    EmitDropConstraint(constraint, classInfo);
+            }
+            for (int i = 0; i < links.Count; i++) {
+                if (present.Contains(wanted[i]))
+                    continue;
+                NewStatement();
+                EmitText("alter table ");
+                EmitTableName(classInfo);
+                EmitText(" add constraint " + wanted[i] + " foreign key (" + MapName(links[i].EffectiveFieldName, NameTypes.FieldName) + ") references ");
+                EmitTableName(links[i].LinkTo);
+                EmitText(" (");
+                foreach (FieldValueAttribute field in links[i].LinkTo.Fields) {
+                    if (field.IsKey)
+                        EmitText(MapName(field.EffectiveFieldName, NameTypes.FieldName));
+                }
+                EmitText(")");
+                EndStatement();
+            }
+        }
+
+        void DefineProcedure(StmtContext context, string name) {
+            if (NeedProcedure(context) != NeedItem.NeedOnce)
+                return;
+            StringBuilder outer = current;
+            current = new StringBuilder();
+            int emitCount = 0;
+            foreach (FieldValueAttribute field in SetFields(context)) {
+                if (field.Formula == FieldFormula.None) {
+                    EmitText(emitCount == 0 ? "(" : ", ");
+                    EmitParamDefinition(field, context, false);
+                    emitCount++;
+                }
+            }
+            foreach (FieldValueAttribute field in WhereFields(context)) {
+                EmitText(emitCount == 0 ? "(" : ", ");
+                EmitParamDefinition(field, context, context.QueryInfo == null);
+                emitCount++;
+            }
+            EmitCustomParameters(context.ClassInfo, context.Operation, ref emitCount);
+            EmitProcedureParamEnd(emitCount);
+            if (context.QueryInfo != null)
+                EmitBeginProcedure(context.QueryInfo);
+            else
+                EmitBeginProcedure(context.ClassInfo, context.Operation);
+            EmitStatement(context, true, 0);
+            EmitCommandDelimiter();
+            if (context.Operation == SQLCrudOperations.Update || context.Operation == SQLCrudOperations.Delete)
+                EmitCheckRows(context);
+            if (context.QueryInfo != null)
+                EmitEndProcedure(context.QueryInfo);
+            else
+                EmitEndProcedure(context.ClassInfo, context.Operation);
+            string body = current.ToString();
+            current = outer;
+
+            ObjectName procName = new ObjectName(name, NameTypes.ProcedureName, this);
+            string oldBody = HasProcedure(procName);
+            if (oldBody == null)
+                EmitCreateProcedure(procName, body, context.ClassInfo);
+            else if (!CompareBody(oldBody, body, "BEGIN"))
+                EmitAlterProcedure(procName, body, context.ClassInfo);
+        }
+
+        /// <summary>
+        /// The direct statement that the host runs when the operation has no procedure; null
+        /// when it has one.
+        /// </summary>
+        public string GetStatement(StmtContext context, int maxRows) {
+            if (NeedProcedure(context) == NeedItem.NeedOnce)
+                return null;
+            StringBuilder outer = current;
+            current = new StringBuilder();
+            EmitStatement(context, false, maxRows);
+            string statement = current.ToString();
+            current = outer;
+            return statement;
+        }
+
+        /// <summary>
+        /// Insert sets every field, update the fields but the key.
+        /// </summary>
+        List<FieldValueAttribute> SetFields(StmtContext context) {
+            List<FieldValueAttribute> fields = new List<FieldValueAttribute>();
+            if (context.Operation == SQLCrudOperations.Insert || context.Operation == SQLCrudOperations.Update) {
+                foreach (FieldValueAttribute field in context.ClassInfo.Fields) {
+                    if (context.Operation == SQLCrudOperations.Insert || !field.IsKey)
+                        fields.Add(field);
+                }
+            }
+            return fields;
+        }
+
+        /// <summary>
+        /// Queries filter on their own fields; update and delete on the key's old value.
+        /// </summary>
+        List<FieldValueAttribute> WhereFields(StmtContext context) {
+            List<FieldValueAttribute> fields = new List<FieldValueAttribute>();
+            if (context.QueryInfo != null)
+                fields.AddRange(context.QueryInfo.Fields);
+            else if (context.Operation == SQLCrudOperations.Update || context.Operation == SQLCrudOperations.Delete) {
+                foreach (FieldValueAttribute field in context.ClassInfo.Fields) {
+                    if (field.IsKey)
+                        fields.Add(field);
+                }
+            }
+            return fields;
+        }
+
+        void EmitStatement(StmtContext context, bool inProcedure, int maxRows) {
+            List<FieldValueAttribute> setFields = SetFields(context);
+            if (context.Operation == SQLCrudOperations.Insert) {
+                EmitText("insert into ");
+                EmitTableName(context.ClassInfo);
+                EmitText(" (");
+                for (int i = 0; i < setFields.Count; i++) {
+                    EmitText((i > 0 ? ", " : "") + MapName(setFields[i].EffectiveFieldName, NameTypes.FieldName));
+                }
+                EmitText(") values (");
+                for (int i = 0; i < setFields.Count; i++) {
+                    EmitText(i > 0 ? ", " : "");
+                    EmitSetValue(setFields[i], context, inProcedure);
+                }
+                EmitText(")");
+            }
+            else if (context.Operation == SQLCrudOperations.Update) {
+                EmitText("update ");
+                EmitTableName(context.ClassInfo);
+                for (int i = 0; i < setFields.Count; i++) {
+                    EmitText((i > 0 ? ", " : " set ") + MapName(setFields[i].EffectiveFieldName, NameTypes.FieldName) + " = ");
+                    EmitSetValue(setFields[i], context, inProcedure);
+                }
+            }
+            else if (context.Operation == SQLCrudOperations.Delete) {
+                EmitText("delete from ");
+                EmitTableName(context.ClassInfo);
+            }
+            else {
+                string columns = "count(*)";
+                if (context.Operation == SQLCrudOperations.SelectQuery) {
+                    columns = "";
+                    foreach (FieldValueAttribute field in context.ClassInfo.Fields) {
+                        columns += (columns.Length > 0 ? ", " : "") + MapName(field.EffectiveFieldName, NameTypes.FieldName);
+                    }
+                }
+                EmitText("select " + columns + " from ");
+                EmitTableName(context.ClassInfo);
+            }
+            List<FieldValueAttribute> whereFields = WhereFields(context);
+            for (int i = 0; i < whereFields.Count; i++) {
+                EmitText((i > 0 ? " and " : " where ") + MapName(whereFields[i].EffectiveFieldName, NameTypes.FieldName) + " = ");
+                EmitParamValue(whereFields[i], context, context.QueryInfo == null, inProcedure);
+            }
+            if (context.Operation == SQLCrudOperations.SelectQuery)
+                EmitEndQuery(context, null, maxRows, null);
+        }
+
+        void EmitSetValue(FieldValueAttribute field, StmtContext context, bool inProcedure) {
+            if (field.Formula == FieldFormula.Datetime)
+                EmitFormulaDatetime(context);
+            else if (field.Formula == FieldFormula.Version)
+                EmitFormulaVersion(context);
+            else if (field.Formula == FieldFormula.User)
+                EmitFormulaUser(context);
+            else
+                EmitParamValue(field, context, false, inProcedure);
+        }
+
+        void EmitParamValue(FieldValueAttribute field, StmtContext context, bool oldValue, bool inProcedure) {
+            if (inProcedure)
+                EmitParamName(field, context, oldValue);
+            else if (context.QueryInfo != null)
+                EmitDynamicParamName(field.EffectiveFieldName, context.QueryInfo);
+            else
+                EmitStmtParamName(field, context, oldValue);
+        }
+
         public void EmitObjectName(ObjectName name) {
             EmitBeginQuote();
             EmitText(name.SchemaName);
