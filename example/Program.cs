@@ -9,10 +9,7 @@ using Nolics.ORMapper.Engine;
 
 namespace NNMySQLProvider.Example
 {
-    /// <summary>
-    /// Does the host's part: loads the provider that the configuration below names, upgrades
-    /// one sample class, and saves and reads its rows.
-    /// </summary>
+    // Does the host's part with the provider that the configuration below names.
     class Program
     {
         const string ProviderAssembly = "NNMySQLProvider";
@@ -28,11 +25,7 @@ namespace NNMySQLProvider.Example
             {
                 builder.DefineSchema();
                 builder.DefineClass(visitor);
-                Console.WriteLine(builder.Statements.Count + " upgrade statements");
-                foreach (string statement in builder.Statements)
-                {
-                    Console.WriteLine(statement);
-                }
+                Console.WriteLine(builder.Statements.Count + " upgrade statements\n" + string.Join("\n", builder.Statements));
                 builder.Execute();
 
                 DbCommand counter = builder.CurrentConnection.CreateCommand();
@@ -67,7 +60,7 @@ namespace NNMySQLProvider.Example
             {
                 foreach (SQLFieldInfo field in builder.GetFields(new ObjectName("Visitor", NameTypes.TableName, builder)))
                 {
-                    Console.WriteLine("Field " + field.Name + " " + field.TypeName + " length " + field.Length + " precision " + field.Precision + " scale " + field.Scale);
+                    Console.WriteLine("Field " + field.Name + " " + field.TypeName + " " + field.Length + " " + field.Precision + " " + field.Scale);
                 }
                 OdbClassManager.OdbQueryInfo latest = new OdbClassManager.OdbQueryInfo("Visitor_Latest", visitor, false);
                 DbCommand select = builder.CurrentConnection.CreateCommand();
@@ -96,7 +89,7 @@ namespace NNMySQLProvider.Example
                 if (attribute != null && attribute.Guid == new Guid(ProviderGuid))
                     return (SQLDataProvider)Activator.CreateInstance(type, name);
             }
-            throw new InvalidOperationException("No provider " + ProviderGuid + " in " + ProviderAssembly);
+            throw new InvalidOperationException("No provider " + ProviderGuid);
         }
 
         static OdbClassManager.OdbClassInfo VisitorClass()

@@ -63,9 +63,6 @@ namespace Nolics.ORMapper.Base
         public int Length { get { return length; } }
     }
 
-    /// <summary>
-    /// A field that refers to another class; its foreign key targets that class's key.
-    /// </summary>
     public class LinkToAttribute : FieldValueAttribute
     {
         OdbClassManager.OdbClassInfo linkTo;

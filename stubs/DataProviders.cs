@@ -65,9 +65,6 @@ namespace Nolics.ORMapper.DataProviders
                 con.GetConnection().Close();
         }
 
-        /// <summary>
-        /// Gets a connection and begins an update on it; the caller commits and releases it.
-        /// </summary>
         public Connection StartUpdate(out long version)
         {
             Connection con = GetConnection();
@@ -164,9 +161,6 @@ namespace Nolics.ORMapper.DataProviders
 
     public class TypeMaps : List<SQLTypeMap>
     {
-        /// <summary>
-        /// The first suitable map in the order they were added.
-        /// </summary>
         public SQLTypeMap FindMap(FieldValueAttribute field, bool mustFind)
         {
             foreach (SQLTypeMap map in this)
@@ -227,9 +221,6 @@ namespace Nolics.ORMapper.DataProviders
         string name;
         string schemaName;
 
-        /// <summary>
-        /// "schema.name" is split; a plain name is in the builder's default schema.
-        /// </summary>
         public ObjectName(string name, NameTypes nameType, SQLBlockBuilder builder)
         {
             int dot = name.IndexOf('.');

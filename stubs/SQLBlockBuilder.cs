@@ -54,18 +54,12 @@ namespace Nolics.ORMapper.DataProviders {
             statementValues.Add(currentValues);
         }
 
-        /// <summary>
-        /// Writes a parameter in the provider's form and binds the value to it.
-        /// </summary>
         protected void EmitValue(string name, object value) {
             string paramName = MapName(name, NameTypes.ParamName);
             EmitText(paramName);
             currentValues[paramName] = value;
         }
 
-        /// <summary>
-        /// Runs the collected statements in order on the current connection, then clears them.
-        /// </summary>
         public void Execute() {
             for (int i = 0; i < statements.Count; i++) {
                 using (DbCommand command = currentConnection.CreateCommand()) {
@@ -83,9 +77,6 @@ namespace Nolics.ORMapper.DataProviders {
             statementValues.Clear();
         }
 
-        /// <summary>
-        /// Creates the counter table with its VERSION row when it is missing.
-        /// </summary>
         public virtual bool DefineSchema() {
             ObjectName counters = new ObjectName("NN_Counters", NameTypes.SystemTableName, this);
             if (HasTable(counters))
@@ -107,9 +98,6 @@ namespace Nolics.ORMapper.DataProviders {
             return true;
         }
 
-        /// <summary>
-        /// The upgrade of one class: its view or table, constraints and procedures.
-        /// </summary>
         public void DefineClass(OdbClassManager.OdbClassInfo classInfo) {
             if (classInfo.IsView) {
                 string oldDefinition = HasView(GetTableName(classInfo));
@@ -173,10 +161,6 @@ namespace Nolics.ORMapper.DataProviders {
                 EmitText(" not null");
         }
 
-        /// <summary>
-        /// Drops the constraints, but the primary key, that the class does not want and adds its
-        /// missing foreign keys.
-        /// </summary>
         void DefineConstraints(OdbClassManager.OdbClassInfo classInfo) {
             List<LinkToAttribute> links = new List<LinkToAttribute>();
             List<string> wanted = new List<string>();
@@ -256,10 +240,6 @@ namespace Nolics.ORMapper.DataProviders {
                 EmitAlterProcedure(procName, body, context.ClassInfo);
         }
 
-        /// <summary>
-        /// The direct statement that the host runs when the operation has no procedure; null
-        /// when it has one.
-        /// </summary>
         public string GetStatement(StmtContext context, int maxRows) {
             if (NeedProcedure(context) == NeedItem.NeedOnce)
                 return null;
@@ -271,9 +251,6 @@ namespace Nolics.ORMapper.DataProviders {
             return statement;
         }
 
-        /// <summary>
-        /// Insert sets every field, update the fields but the key.
-        /// </summary>
         List<FieldValueAttribute> SetFields(StmtContext context) {
             List<FieldValueAttribute> fields = new List<FieldValueAttribute>();
             if (context.Operation == SQLCrudOperations.Insert || context.Operation == SQLCrudOperations.Update) {
@@ -285,9 +262,6 @@ namespace Nolics.ORMapper.DataProviders {
             return fields;
         }
 
-        /// <summary>
-        /// Queries filter on their own fields; update and delete on the key's old value.
-        /// </summary>
         List<FieldValueAttribute> WhereFields(StmtContext context) {
             List<FieldValueAttribute> fields = new List<FieldValueAttribute>();
             if (context.QueryInfo != null)
@@ -452,10 +426,6 @@ namespace Nolics.ORMapper.DataProviders {
             EndStatement();
         }
 
-        /// <summary>
-        /// The new body from the first compareFrom on against the old one, ignoring case and
-        /// runs of white space.
-        /// </summary>
         protected virtual bool CompareBody(string oldBody, string newBody, string compareFrom) {
             int start = newBody.IndexOf(compareFrom, StringComparison.OrdinalIgnoreCase);
             if (start < 0)

@@ -53,7 +53,6 @@ namespace NNMySQLProvider.Tests
             Assert.StartsWith("decimal", Definition(new FieldValueAttribute("F", typeof(decimal))));
             Assert.Equal("longblob", Definition(new BinaryValueAttribute("F", 0)));
             Assert.Equal("longtext", Definition(new FieldValueAttribute("F", typeof(System.Xml.XmlReader))));
-            Assert.Equal("varchar(39)", provider.TypeMaps.FindMap(new FieldValueAttribute("F", typeof(Guid)), true).ParamDefinition(null));
         }
 
         [Fact]

@@ -52,26 +52,21 @@ namespace NNMySQLProvider.Tests
             }
         }
 
-        static void Run(Connection con, string commandText, bool procedure, params object[] namesAndValues)
-        {
-            MySqlCommand cmd = (MySqlCommand)con.CreateCommand();
-            cmd.CommandText = commandText;
-            if (procedure)
-                cmd.CommandType = System.Data.CommandType.StoredProcedure;
-            for (int i = 0; i < namesAndValues.Length; i += 2)
-            {
-                cmd.Parameters.AddWithValue((string)namesAndValues[i], namesAndValues[i + 1]);
-            }
-            cmd.ExecuteNonQuery();
-        }
-
-        long Save(string commandText, bool procedure, params object[] namesAndValues)
+        long Save(string commandText, params object[] namesAndValues)
         {
             long version;
             Connection con = provider.StartUpdate(out version);
             try
             {
-                Run(con, commandText, procedure, namesAndValues);
+                MySqlCommand cmd = (MySqlCommand)con.CreateCommand();
+                cmd.CommandText = commandText;
+                if (commandText.IndexOf(' ') < 0)
+                    cmd.CommandType = System.Data.CommandType.StoredProcedure;
+                for (int i = 0; i < namesAndValues.Length; i += 2)
+                {
+                    cmd.Parameters.AddWithValue((string)namesAndValues[i], namesAndValues[i + 1]);
+                }
+                cmd.ExecuteNonQuery();
                 con.Commit();
             }
             finally
@@ -85,14 +80,14 @@ namespace NNMySQLProvider.Tests
         public void ClassProceduresSaveRowsWithFormulas()
         {
             Define(ItemClass(20));
-            long version = Save("Item_Insert", true, "?P_Id", id, "?P_Name", "first", "?P_Price", 1.5m, "?P_Active", true);
+            long version = Save("Item_Insert", "?P_Id", id, "?P_Name", "first", "?P_Price", 1.5m, "?P_Active", true);
             Assert.Equal(version, TestDatabase.Scalar(provider, "select Version from Item"));
             Assert.Equal(1L, Convert.ToInt64(TestDatabase.Scalar(provider, "select ChangedBy = user() and timestampdiff(SECOND, Changed, now()) < 60 from Item")));
 
-            version = Save("Item_Update", true, "?P_Name", "second", "?P_Price", 2m, "?P_Active", false, "?PO_Id", id);
+            version = Save("Item_Update", "?P_Name", "second", "?P_Price", 2m, "?P_Active", false, "?PO_Id", id);
             Assert.Equal(version, TestDatabase.Scalar(provider, "select Version from Item where Name = 'second'"));
 
-            Save("Item_Delete", true, "?PO_Id", id);
+            Save("Item_Delete", "?PO_Id", id);
             Assert.Equal(0L, TestDatabase.Scalar(provider, "select count(*) from Item"));
         }
 
@@ -100,8 +95,8 @@ namespace NNMySQLProvider.Tests
         public void UpdateOrDeleteOfMissingRowFails()
         {
             Define(ItemClass(20));
-            Assert.Throws<MySqlException>(delegate() { Save("Item_Update", true, "?P_Name", "x", "?P_Price", 1m, "?P_Active", true, "?PO_Id", id); });
-            Assert.Throws<MySqlException>(delegate() { Save("Item_Delete", true, "?PO_Id", id); });
+            Assert.Throws<MySqlException>(delegate() { Save("Item_Update", "?P_Name", "x", "?P_Price", 1m, "?P_Active", true, "?PO_Id", id); });
+            Assert.Throws<MySqlException>(delegate() { Save("Item_Delete", "?PO_Id", id); });
         }
 
         [Fact]
@@ -119,7 +114,7 @@ namespace NNMySQLProvider.Tests
             Assert.Contains("DROP PROCEDURE `nn_upgrade`.`Item_Update`", statements);
             Assert.DoesNotContain("Item_Delete", statements);
             Assert.Empty(Define(changed));
-            Save("Item_Insert", true, "?P_Id", id, "?P_Name", new string('n', 200), "?P_Price", 1m, "?P_Active", true, "?P_Notes", "long");
+            Save("Item_Insert", "?P_Id", id, "?P_Name", new string('n', 200), "?P_Price", 1m, "?P_Active", true, "?P_Notes", "long");
         }
 
         class ConstraintReader : MySQLStmtBuilder
@@ -203,8 +198,8 @@ namespace NNMySQLProvider.Tests
             Define(item);
             using (SQLBlockBuilder builder = provider.GetSQLBuilder())
             {
-                Save(builder.GetStatement(new StmtContext(SQLCrudOperations.Insert, item, null), 0), false, "?Id", id, "?Name", "first", "?Price", 1.5m, "?Active", true);
-                Save(builder.GetStatement(new StmtContext(SQLCrudOperations.Update, item, null), 0), false, "?Name", "second", "?Price", 2.5m, "?Active", true, "?Id_old", id);
+                Save(builder.GetStatement(new StmtContext(SQLCrudOperations.Insert, item, null), 0), "?Id", id, "?Name", "first", "?Price", 1.5m, "?Active", true);
+                Save(builder.GetStatement(new StmtContext(SQLCrudOperations.Update, item, null), 0), "?Name", "second", "?Price", 2.5m, "?Active", true, "?Id_old", id);
                 StmtContext query = new StmtContext(SQLCrudOperations.SelectQuery, item, byName);
                 Assert.DoesNotContain("limit", builder.GetStatement(query, 0));
                 MySqlCommand cmd = (MySqlCommand)builder.CurrentConnection.CreateCommand();
@@ -218,7 +213,7 @@ namespace NNMySQLProvider.Tests
                     Assert.Equal(2.5m, provider.GetResultValue(reader, 2, typeof(decimal)));
                     Assert.Equal(true, provider.GetResultValue(reader, 3, typeof(bool)));
                 }
-                Save(builder.GetStatement(new StmtContext(SQLCrudOperations.Delete, item, null), 0), false, "?Id_old", id);
+                Save(builder.GetStatement(new StmtContext(SQLCrudOperations.Delete, item, null), 0), "?Id_old", id);
                 Assert.Equal(0L, TestDatabase.Scalar(provider, builder.GetStatement(new StmtContext(SQLCrudOperations.Aggregate, item, null), 0)));
             }
         }
