@@ -54,7 +54,7 @@ namespace Nolics.ORMapper.DataProviders {
             statementValues.Add(currentValues);
         }
 
-        protected void EmitValue(string name, object value) {
+        void EmitValue(string name, object value) {
             string paramName = MapName(name, NameTypes.ParamName);
             EmitText(paramName);
             currentValues[paramName] = value;
