@@ -126,14 +126,11 @@ namespace Nolics.ORMapper.DataProviders {
                 EmitText("create table ");
                 EmitObjectName(tableName);
                 EmitText(" (");
-                string keys = "";
                 foreach (FieldValueAttribute field in classInfo.Fields) {
                     EmitFieldDefinition(field);
                     EmitText(", ");
-                    if (field.IsKey)
-                        keys += (keys.Length > 0 ? ", " : "") + MapName(field.EffectiveFieldName, NameTypes.FieldName);
                 }
-                EmitText("primary key (" + keys + "))");
+                EmitText("primary key (" + KeyNames(classInfo) + "))");
                 EndStatement();
                 return;
             }
@@ -151,6 +148,15 @@ namespace Nolics.ORMapper.DataProviders {
                     EmitText(" not null default " + map.DefaultValue);
                 EndStatement();
             }
+        }
+
+        string KeyNames(OdbClassManager.OdbClassInfo classInfo) {
+            string keys = "";
+            foreach (FieldValueAttribute field in classInfo.Fields) {
+                if (field.IsKey)
+                    keys += (keys.Length > 0 ? ", " : "") + MapName(field.EffectiveFieldName, NameTypes.FieldName);
+            }
+            return keys;
         }
 
         void EmitFieldDefinition(FieldValueAttribute field) {
@@ -187,12 +193,7 @@ namespace Nolics.ORMapper.DataProviders {
                 EmitTableName(classInfo);
                 EmitText(" add constraint " + wanted[i] + " foreign key (" + MapName(links[i].EffectiveFieldName, NameTypes.FieldName) + ") references ");
                 EmitTableName(links[i].LinkTo);
-                EmitText(" (");
-                foreach (FieldValueAttribute field in links[i].LinkTo.Fields) {
-                    if (field.IsKey)
-                        EmitText(MapName(field.EffectiveFieldName, NameTypes.FieldName));
-                }
-                EmitText(")");
+                EmitText(" (" + KeyNames(links[i].LinkTo) + ")");
                 EndStatement();
             }
         }
