@@ -102,8 +102,7 @@ namespace NNMySQLProvider
 
         public override object GetResultValue(IDataReader rd, int pos, Type resultType)
         {
-            object ret = base.GetResultValue(rd, pos, resultType);
-            return ret;
+            return base.GetResultValue(rd, pos, resultType);
         }
 
 
